@@ -198,9 +198,10 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 if (pre_direction != null && pre_direction.data2 != "0")
                 {
                     pre_direction.timeStamp = dictValue.Key + "T00:00:00";
-                    // The copy may carry the previous day's total, and zeroing it stops that total
-                    // seeding this day's entry.
+                    // The copy may carry the previous day's total and app list, and resetting them
+                    // stops either seeding this day's entry.
                     pre_direction.duration = new TimeSpan(0);
+                    pre_direction.subList = new List<CalculateData>();
                     list.Add(pre_direction);
                 }
 

@@ -360,9 +360,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
             foreach(CalculateData d in data)
             {
                 ModeData modeData = new ModeData();
-                // This custom format prints only the hours component (0–23) and leaves out whole
-                // days. For example, 1.02:03:04 becomes "02:03:04".
-                modeData.duration = d.duration.ToString("hh\\:mm\\:ss");
+                // Prints the total hours, so whole days are kept. For example, 1.02:03:04 becomes
+                // "26:03:04".
+                modeData.duration = ((int)d.duration.TotalHours).ToString("00") + d.duration.ToString("\\:mm\\:ss");
                 modeData.type = d.type;
                 modeData.mode = d.data1;
                 if(d.subList != null && d.subList.Count > 0)
@@ -386,7 +386,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 {
                     continue;
                 }
-                appInfo.duration = d.duration.ToString("hh\\:mm\\:ss");
+                appInfo.duration = ((int)d.duration.TotalHours).ToString("00") + d.duration.ToString("\\:mm\\:ss");
                 appInfo.processName = d.data2;
                 appInfos.Add(appInfo);
             }
