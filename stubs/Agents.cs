@@ -5,31 +5,17 @@ namespace BelreNia.DMCore
 {
     public sealed class DebugLoggingAgent
     {
-        private readonly string moduleName;
-
-        internal DebugLoggingAgent(string moduleName)
-        {
-            this.moduleName = moduleName;
-        }
-
         internal void Log(string message)
         {
-            Logger.Log(Logger.LogSeverity.Debug, this.moduleName + ": " + message);
+            Logger.Log(Logger.LogSeverity.Debug, message);
         }
     }
 
     public sealed class ErrorReportingAgent
     {
-        private readonly string moduleName;
-
-        internal ErrorReportingAgent(string moduleName)
-        {
-            this.moduleName = moduleName;
-        }
-
         public void LogError(int code)
         {
-            Logger.Log(Logger.LogSeverity.Error, this.moduleName + ": error code " + code);
+            Logger.Log(Logger.LogSeverity.Error, "error code " + code);
         }
     }
 }

@@ -18,8 +18,8 @@ namespace Evritra.Modern.Plugins.BelreNia.DMCore
         {
             this.userDataFolder = Path.Combine(SystemUtilities.DataRoot, moduleName);
             Directory.CreateDirectory(this.userDataFolder);
-            this.debugLoggingAgent = new DebugLoggingAgent(moduleName);
-            this.errorReportingAgent = new ErrorReportingAgent(moduleName);
+            this.debugLoggingAgent = new DebugLoggingAgent();
+            this.errorReportingAgent = new ErrorReportingAgent();
         }
 
         public virtual void SetEventsCallback(InvisibleForm form)
