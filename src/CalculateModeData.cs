@@ -110,7 +110,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         /// </summary>
         private Dictionary<string, CalculateData> CalculateModeWithApp(List<CalculateData> list)
         {
-            Dictionary<string, CalculateData> handler = new Dictionary<string, CalculateData>();
+            Dictionary<string, CalculateData> totals = new Dictionary<string, CalculateData>();
             CalculateData pre = null;
             CalculateData pre_app = null;
             foreach (CalculateData curr in list)
@@ -119,7 +119,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 {
                     if (pre_app != null && pre != null)
                     {
-                        MergeSubCalculateTime(ref handler, pre, curr, pre_app);
+                        MergeSubCalculateTime(ref totals, pre, curr, pre_app);
                     }
                     pre_app = curr;
                 }
@@ -140,8 +140,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                         // record.
                         if (pre.data1 != curr.data1)
                         {
-                            MergeCalculateTime(ref handler, pre, curr);
-                            MergeSubCalculateTime(ref handler, pre, curr, pre_app);
+                            MergeCalculateTime(ref totals, pre, curr);
+                            MergeSubCalculateTime(ref totals, pre, curr, pre_app);
                             pre = null;
                             if (curr.data2 == "1")
                             {
@@ -152,8 +152,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                         {
                             // Same mode again: bank the time so far and continue from curr, unless
                             // curr closes it.
-                            MergeCalculateTime(ref handler, pre, curr);
-                            MergeSubCalculateTime(ref handler, pre, curr, pre_app);
+                            MergeCalculateTime(ref totals, pre, curr);
+                            MergeSubCalculateTime(ref totals, pre, curr, pre_app);
                             pre = curr;
                             if (curr.data2 == "0")
                             {
@@ -164,7 +164,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 }
             }
 
-            return handler;
+            return totals;
         }
 
         /// <summary>

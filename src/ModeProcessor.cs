@@ -30,8 +30,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         /// </summary>
         private SyncLockFile mMSModeRecordFile = null;
         private SyncLockFile mMSModeProcessingFile = null;
-        private SyncLockFile mLenModeRecordFile = null;
-        private SyncLockFile mLenModeProcessingFile = null;
+        private SyncLockFile mEvritraModeRecordFile = null;
+        private SyncLockFile mEvritraModeProcessingFile = null;
         private SyncLockFile mAppInfoProcessingFile = null;
 
         private string mCurrentMSMode = "-1";
@@ -126,7 +126,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 {
                     // Same opening line for the vendor source; it is written only when a monitor
                     // was created.
-                    AddNewModeData(mLenModeRecordFile, this.mCurrentEvritraMode);
+                    AddNewModeData(mEvritraModeRecordFile, this.mCurrentEvritraMode);
                     this.mEvritraRegistryMonitor.RegChanged += this.OnEvritraModeRegChanged;
                     this.mEvritraRegistryMonitor.Start();
                 }
@@ -148,8 +148,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 this.mMSModeRecordFile = new SyncLockFile(Path.Combine(folder, "MSModeActivity.csv"));
                 this.mMSModeProcessingFile = new SyncLockFile(Path.Combine(folder, "MSModeActivity.txt"));
 
-                this.mLenModeRecordFile = new SyncLockFile(Path.Combine(folder, "EvritraModeActivity.csv"));
-                this.mLenModeProcessingFile = new SyncLockFile(Path.Combine(folder, "EvritraModeActivity.txt"));
+                this.mEvritraModeRecordFile = new SyncLockFile(Path.Combine(folder, "EvritraModeActivity.csv"));
+                this.mEvritraModeProcessingFile = new SyncLockFile(Path.Combine(folder, "EvritraModeActivity.txt"));
                 this.mAppInfoProcessingFile = new SyncLockFile(Path.Combine(folder, "AppInfoInMode.txt"));
             }
             catch (ArgumentException exe)
@@ -170,7 +170,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
             }
             if (this.mEvritraSupportMode == 1 || this.mEvritraSupportMode == 2)
             {
-                AddNewModeData(mLenModeRecordFile, this.mCurrentEvritraMode, "0");
+                AddNewModeData(mEvritraModeRecordFile, this.mCurrentEvritraMode, "0");
             }
         }
 
@@ -193,8 +193,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                         {
                             // Vendor lines are decoded with the source detected now, not the one
                             // in effect when the line was written.
-                            string ModeType = GetEmunType(dataItems[1],bMSMode);
-                            if (string.IsNullOrEmpty(ModeType))
+                            string modeType = GetEnumType(dataItems[1],bMSMode);
+                            if (string.IsNullOrEmpty(modeType))
                             {
                                 continue;
                             }
@@ -206,7 +206,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                                 // that AddNewModeData writes.
                                 cd.timeStamp = rcdTimeStamp.ToString("yyyy-MM-ddTHH:mm:ss");
                                 cd.type = bMSMode ? "Microsoft" : "Evritra";
-                                cd.data1 = ModeType;
+                                cd.data1 = modeType;
                                 cd.data2 = dataItems[2];
                                 allRecords.Add(cd);
                             }
@@ -274,7 +274,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 {
                     List<CalculateData> listMSModeData = LoadModeData(mMSModeProcessingFile);
                     Dictionary<string, List<CalculateData>> data = calculateMode.CalculateModeDurationTime(listMSModeData, listAppInfo);
-                    List<ModeArray> supportedMSModeInfo = ConverCalculateDataToModeArray(data);
+                    List<ModeArray> supportedMSModeInfo = ConvertCalculateDataToModeArray(data);
 
                     var metricsEvent = GetMetricsEventByModeInfo(supportedMSModeInfo);
                     if (null != metricsEvent)
@@ -294,9 +294,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 // Third start rename Evritra file if is exist
                 if (RenameEvritraFile())
                 {
-                    List<CalculateData> listEvritraModeData = LoadModeData(mLenModeProcessingFile, false);
+                    List<CalculateData> listEvritraModeData = LoadModeData(mEvritraModeProcessingFile, false);
                     Dictionary<string, List<CalculateData>> data = calculateMode.CalculateModeDurationTime(listEvritraModeData, listAppInfo);
-                    List<ModeArray> supportedEvritraModeInfo = ConverCalculateDataToModeArray(data);
+                    List<ModeArray> supportedEvritraModeInfo = ConvertCalculateDataToModeArray(data);
 
                     var metricsEvent = GetMetricsEventByModeInfo(supportedEvritraModeInfo);
                     if (null != metricsEvent)
@@ -305,7 +305,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                         metricsData.ReturnCode = 0;
                         bFlag = true;
                     }
-                    AddNewModeData(mLenModeRecordFile, this.mCurrentEvritraMode);
+                    AddNewModeData(mEvritraModeRecordFile, this.mCurrentEvritraMode);
                 }
             }
             catch (Exception exc)
@@ -332,7 +332,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         #endregion
 
         #region Convert Method
-        public List<ModeArray> ConverCalculateDataToModeArray(Dictionary<string, List<CalculateData>> data)
+        public List<ModeArray> ConvertCalculateDataToModeArray(Dictionary<string, List<CalculateData>> data)
         {
             // An empty or null dictionary gives null, which GetMetricsEventByModeInfo turns into
             // no event.
@@ -345,7 +345,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                     {
                         ModeArray modeArray = new ModeArray();
                         modeArray.timeStamp = kvp.Key;
-                        modeArray.modeList = ConverCalculateDataToModeData(kvp.Value);
+                        modeArray.modeList = ConvertCalculateDataToModeData(kvp.Value);
                         modeArrays.Add(modeArray);
                     }
                 }
@@ -354,7 +354,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
             return null;
         }
 
-        public List<ModeData> ConverCalculateDataToModeData(List<CalculateData> data)
+        public List<ModeData> ConvertCalculateDataToModeData(List<CalculateData> data)
         {
             List<ModeData> modeDatas = new List<ModeData>();
             foreach(CalculateData d in data)
@@ -367,14 +367,14 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 modeData.mode = d.data1;
                 if(d.subList != null && d.subList.Count > 0)
                 {
-                    modeData.appList = ConverCalculateDataToAppInfo(d.subList);
+                    modeData.appList = ConvertCalculateDataToAppInfo(d.subList);
                 }
                 modeDatas.Add(modeData);
             }
             return modeDatas;
         }
 
-        public List<AppInfo> ConverCalculateDataToAppInfo(List<CalculateData> data)
+        public List<AppInfo> ConvertCalculateDataToAppInfo(List<CalculateData> data)
         {
             List<AppInfo> appInfos = new List<AppInfo>();
             foreach(CalculateData d in data)
@@ -404,7 +404,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         public bool RenameEvritraFile()
         {
             return (this.mEvritraSupportMode == 1 || this.mEvritraSupportMode == 2)
-                 && mLenModeRecordFile.RenamelFile(mLenModeProcessingFile.GetStoreFile());
+                 && mEvritraModeRecordFile.RenamelFile(mEvritraModeProcessingFile.GetStoreFile());
         }
 
         public bool RenameAppInfoFile()
@@ -424,7 +424,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         #endregion
 
         #region Common Methods
-        public string GetEmunType(string mode,bool bMSMode)
+        public string GetEnumType(string mode,bool bMSMode)
         {
             try
             {
@@ -465,27 +465,27 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
             }
             catch (FormatException exp)
             {
-                Logger.Log(Logger.LogSeverity.Error, "Exception occurred in GetEmunType, error is " + exp.Message);
+                Logger.Log(Logger.LogSeverity.Error, "Exception occurred in GetEnumType, error is " + exp.Message);
             }
             catch (OverflowException exo)
             {
-                Logger.Log(Logger.LogSeverity.Error, "Exception occurred in GetEmunType, error is " + exo.Message);
+                Logger.Log(Logger.LogSeverity.Error, "Exception occurred in GetEnumType, error is " + exo.Message);
             }
             catch (ArgumentException exa)
             {
-                Logger.Log(Logger.LogSeverity.Error, "Exception occurred in GetEmunType, error is " + exa.Message);
+                Logger.Log(Logger.LogSeverity.Error, "Exception occurred in GetEnumType, error is " + exa.Message);
             }
             return string.Empty;
         }
 
-        private void AddNewModeData(SyncLockFile fileStream, string mode, string active = "1")
+        private void AddNewModeData(SyncLockFile recordFile, string mode, string active = "1")
         {
             try
             {
                 // This is the line LoadModeData parses: active is "1" for a start or change and
                 // "0" at shutdown, as in "<timestamp>,1,0".
                 string newRecord = string.Format("{0},{1},{2}", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),mode,active);
-                fileStream.WriteLine(newRecord);
+                recordFile.WriteLine(newRecord);
             }
             catch (Exception exp)
             {
@@ -514,7 +514,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
             if (newMode != this.mCurrentEvritraMode)
             {
                 this.mCurrentEvritraMode = newMode;
-                AddNewModeData(mLenModeRecordFile, newMode);
+                AddNewModeData(mEvritraModeRecordFile, newMode);
             }
         }
 

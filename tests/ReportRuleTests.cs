@@ -59,7 +59,7 @@ namespace ModeModule.Tests
                 },
                 new List<CalculateData> { App(NextDay + "T00:00:00", "Word") });
 
-            ModeData wholeDay = module.ConverCalculateDataToModeArray(output).Single(a => a.timeStamp == NextDay).modeList.Single();
+            ModeData wholeDay = module.ConvertCalculateDataToModeArray(output).Single(a => a.timeStamp == NextDay).modeList.Single();
             Assert.Equal("24:00:00", wholeDay.duration);
             Assert.Equal("24:00:00", wholeDay.appList.Single().duration);
         }
@@ -145,13 +145,13 @@ namespace ModeModule.Tests
         {
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + ThinkKey, "MM", 3);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + MoccaKey, "Mode", 3);
-            Assert.Equal("tablet", NewModule("RulesThink").GetEmunType("3", false));
+            Assert.Equal("tablet", NewModule("RulesThink").GetEnumType("3", false));
 
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\IBMPMSVC");
-            Assert.Equal("stand", NewModule("RulesMocca").GetEmunType("3", false));
+            Assert.Equal("stand", NewModule("RulesMocca").GetEnumType("3", false));
 
             Registry.LocalMachine.DeleteSubKeyTree(MoccaKey);
-            Assert.Equal("", NewModule("RulesNone").GetEmunType("3", false));
+            Assert.Equal("", NewModule("RulesNone").GetEnumType("3", false));
         }
     }
 }
