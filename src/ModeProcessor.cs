@@ -85,12 +85,12 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         {
             try
             {
-                this.bMSModeSupport = HCUR.X64.IsExist("Software\\Microsoft\\Windows\\CurrentVersion\\ImmersiveShell");
-                if (HKLM.X64.IsExist("SYSTEM\\CurrentControlSet\\Services\\IBMPMSVC\\Transform\\CurrentStatus"))
+                this.bMSModeSupport = HCUR.X64.IsExist(ModeConstants.RegistryConfig.MSModeRegistrySubKey);
+                if (HKLM.X64.IsExist(ModeConstants.RegistryConfig.EvritraThinkModeRegistrySubKey))
                 {
                     this.mEvritraSupportMode = 1;
                 }
-                else if (HKLM.X64.IsExist("SOFTWARE\\Evritra\\MoccaMode"))
+                else if (HKLM.X64.IsExist(ModeConstants.RegistryConfig.YMCModeRegistrySubKey))
                 {
                     this.mEvritraSupportMode = 2;
                 }
@@ -108,18 +108,18 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                     // Opening line of the period, so the record file holds a starting mode before
                     // any change event arrives.
                     AddNewModeData(mMSModeRecordFile, this.mCurrentMSMode);
-                    mMSRegistryMonitor = new RegistryMonitor(RegistryHive.CurrentUser, "Software\\Microsoft\\Windows\\CurrentVersion\\ImmersiveShell");
+                    mMSRegistryMonitor = new RegistryMonitor(RegistryHive.CurrentUser, ModeConstants.RegistryConfig.MSModeRegistrySubKey);
                     mMSRegistryMonitor.RegChanged += this.OnMSModeRegChanged;
                     this.mMSRegistryMonitor.Start();
                 }
 
                 if (this.mEvritraSupportMode == 1)
                 {
-                    this.mEvritraRegistryMonitor = new RegistryMonitor(RegistryHive.LocalMachine, "SYSTEM\\CurrentControlSet\\Services\\IBMPMSVC\\Transform\\CurrentStatus");
+                    this.mEvritraRegistryMonitor = new RegistryMonitor(RegistryHive.LocalMachine, ModeConstants.RegistryConfig.EvritraThinkModeRegistrySubKey);
                 }
                 else if (this.mEvritraSupportMode == 2)
                 {
-                    this.mEvritraRegistryMonitor = new RegistryMonitor(RegistryHive.LocalMachine, "SOFTWARE\\Evritra\\MoccaMode");
+                    this.mEvritraRegistryMonitor = new RegistryMonitor(RegistryHive.LocalMachine, ModeConstants.RegistryConfig.YMCModeRegistrySubKey);
                 }
 
                 if (null != this.mEvritraRegistryMonitor)
@@ -145,12 +145,12 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         {
             try
             {
-                this.mMSModeRecordFile = new SyncLockFile(Path.Combine(folder, "MSModeActivity.csv"));
-                this.mMSModeProcessingFile = new SyncLockFile(Path.Combine(folder, "MSModeActivity.txt"));
+                this.mMSModeRecordFile = new SyncLockFile(Path.Combine(folder, ModeConstants.MSRecordDataFile));
+                this.mMSModeProcessingFile = new SyncLockFile(Path.Combine(folder, ModeConstants.MSProcessingDataFile));
 
-                this.mEvritraModeRecordFile = new SyncLockFile(Path.Combine(folder, "EvritraModeActivity.csv"));
-                this.mEvritraModeProcessingFile = new SyncLockFile(Path.Combine(folder, "EvritraModeActivity.txt"));
-                this.mAppInfoProcessingFile = new SyncLockFile(Path.Combine(folder, "AppInfoInMode.txt"));
+                this.mEvritraModeRecordFile = new SyncLockFile(Path.Combine(folder, ModeConstants.EvritraRecordDataFile));
+                this.mEvritraModeProcessingFile = new SyncLockFile(Path.Combine(folder, ModeConstants.EvritraProcessingDataFile));
+                this.mAppInfoProcessingFile = new SyncLockFile(Path.Combine(folder, ModeConstants.AppInfoProcessingDataFile));
             }
             catch (ArgumentException exe)
             {
@@ -282,7 +282,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                         metricsData.Events.Add(metricsEvent);
                         // ReturnCode and bFlag change only when an event was added, so a period
                         // with no usable data returns false.
-                        metricsData.ReturnCode = 0;
+                        metricsData.ReturnCode = (int)ModeConstants.ReturnCodes.OkToTransmitMetrics;
                         bFlag = true;
                     }
                     // Runs after the snapshot is taken, even when no event was produced. It writes
@@ -302,7 +302,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                     if (null != metricsEvent)
                     {
                         metricsData.Events.Add(metricsEvent);
-                        metricsData.ReturnCode = 0;
+                        metricsData.ReturnCode = (int)ModeConstants.ReturnCodes.OkToTransmitMetrics;
                         bFlag = true;
                     }
                     AddNewModeData(mEvritraModeRecordFile, this.mCurrentEvritraMode);
@@ -313,7 +313,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 // An exception here skips any source not yet processed; events already added stay
                 // in metricsData.
                 Logger.Log(Logger.LogSeverity.Error, "Exception Occurred in " + methodName + ", error: " + exc.Message);
-                this.errorReportingAgent.LogError(3);
+                this.errorReportingAgent.LogError((int)ModeConstants.ErrorCodes.ExceptionThrownInGetDeviceMetricsData);
             }
             return bFlag;
         }
@@ -324,8 +324,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
             {
                 ModeInfo modeInfo = new ModeInfo() { modeArrays=list.ToArray()};
                 string json = JsonSerializer.Serialize(modeInfo);
-                Dictionary<string, string> properties = new Dictionary<string, string> { { "mode_blob", json } };
-                return new DeviceMetricsEvent(ModeConstants.Category, ModeConstants.Subcategory, "mode_info", properties);
+                Dictionary<string, string> properties = new Dictionary<string, string> { { ModeConstants.ModeUsageBlob, json } };
+                return new DeviceMetricsEvent(ModeConstants.Category, ModeConstants.Subcategory, ModeConstants.ModeUsageEventName, properties);
             }
             return null;
         }
@@ -492,7 +492,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 Logger.Log(Logger.LogSeverity.Error, "Exception Occurred in AddNewModeData, error is " + exp.Message);
                 // Failures are logged and reported, not thrown, so a null or unwritable file never
                 // stops the callers.
-                this.errorReportingAgent.LogError(4);
+                this.errorReportingAgent.LogError((int)ModeConstants.ErrorCodes.ExceptionThrownInWriteNewRecord);
             }
         }
 
@@ -532,18 +532,18 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
 
         private string GetMSRegValue()
         {
-            return GetRegValue("Software\\Microsoft\\Windows\\CurrentVersion\\ImmersiveShell", "TabletMode", true);
+            return GetRegValue(ModeConstants.RegistryConfig.MSModeRegistrySubKey, ModeConstants.RegistryConfig.MSModeKeyName, true);
         }
 
         private string GetEvritraRegValue()
         {
             if (this.mEvritraSupportMode == 1)
             {
-                return GetRegValue("SYSTEM\\CurrentControlSet\\Services\\IBMPMSVC\\Transform\\CurrentStatus", "MM");
+                return GetRegValue(ModeConstants.RegistryConfig.EvritraThinkModeRegistrySubKey, ModeConstants.RegistryConfig.EvritraThinkModeKeyName);
             }
             else if(this.mEvritraSupportMode == 2)
             {
-                return GetRegValue("SOFTWARE\\Evritra\\MoccaMode", "Mode");
+                return GetRegValue(ModeConstants.RegistryConfig.YMCModeRegistrySubKey, ModeConstants.RegistryConfig.YMCModeKeyName);
             }
             return "";
         }
