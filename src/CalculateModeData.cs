@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
 {
@@ -17,7 +18,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         /// 09:30:00 adds 30 minutes. A new key stores start itself rather than a copy, so
         /// start.duration is overwritten.
         /// </summary>
-        private void MergeCalculateTime(ref Dictionary<string, CalculateData> dic, CalculateData start, CalculateData end)
+        private void MergeCalculateTime(Dictionary<string, CalculateData> dic, CalculateData start, CalculateData end)
         {
             TimeSpan time = Convert.ToDateTime(end.timeStamp) - Convert.ToDateTime(start.timeStamp);
             if (dic.ContainsKey(start.data1))
@@ -35,7 +36,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         /// Adds time to main's entry for sub's app, or appends a copy of sub holding exactly that
         /// time. Either way, sub is left at zero duration.
         /// </summary>
-        private void AddSubData(ref CalculateData main, CalculateData sub, TimeSpan time)
+        private void AddSubData(CalculateData main, CalculateData sub, TimeSpan time)
         {
             bool found = false;
             if (main.subList.Count > 0)
@@ -48,12 +49,11 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                         found = true;
                         break;
                     }
-                };
+                }
             }
             if (!found)
             {
-                sub.duration = TimeSpan.Zero;
-                sub.duration += time;
+                sub.duration = time;
                 main.subList.Add(new CalculateData(sub));
                 sub.duration = TimeSpan.Zero;
             }
@@ -64,7 +64,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         /// example, a mode from 10:00, an app from 10:20 and an end at 11:00 give 40 minutes. An
         /// app stamped after end gets nothing.
         /// </summary>
-        private void MergeSubCalculateTime(ref Dictionary<string, CalculateData> dic, CalculateData start, CalculateData end, CalculateData sub)
+        private void MergeSubCalculateTime(Dictionary<string, CalculateData> dic, CalculateData start, CalculateData end, CalculateData sub)
         {
             if (sub == null)
             {
@@ -90,15 +90,13 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
 
             if (dic.ContainsKey(start.data1))
             {
-                CalculateData old = dic[start.data1];
-                AddSubData(ref old, sub, time);
-                dic[start.data1] = old;
+                AddSubData(dic[start.data1], sub, time);
             }
             else
             {
                 // No entry exists yet when an app record arrives before the mode's first close.
                 // The stored copy shares start's subList.
-                AddSubData(ref start, sub, time);
+                AddSubData(start, sub, time);
                 dic.Add(start.data1, new CalculateData(start));
             }
         }
@@ -119,7 +117,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 {
                     if (pre_app != null && pre != null)
                     {
-                        MergeSubCalculateTime(ref totals, pre, curr, pre_app);
+                        MergeSubCalculateTime(totals, pre, curr, pre_app);
                     }
                     pre_app = curr;
                 }
@@ -140,8 +138,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                         // record.
                         if (pre.data1 != curr.data1)
                         {
-                            MergeCalculateTime(ref totals, pre, curr);
-                            MergeSubCalculateTime(ref totals, pre, curr, pre_app);
+                            MergeCalculateTime(totals, pre, curr);
+                            MergeSubCalculateTime(totals, pre, curr, pre_app);
                             pre = null;
                             if (curr.data2 == "1")
                             {
@@ -152,8 +150,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                         {
                             // Same mode again: bank the time so far and continue from curr, unless
                             // curr closes it.
-                            MergeCalculateTime(ref totals, pre, curr);
-                            MergeSubCalculateTime(ref totals, pre, curr, pre_app);
+                            MergeCalculateTime(totals, pre, curr);
+                            MergeSubCalculateTime(totals, pre, curr, pre_app);
                             pre = curr;
                             if (curr.data2 == "0")
                             {
@@ -175,8 +173,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         {
             Dictionary<string, List<CalculateData>> rawDataDictionary = new Dictionary<string, List<CalculateData>>();
 
-            MergeDataToSameDay(ref rawDataDictionary, modeList);
-            MergeDataToSameDay(ref rawDataDictionary, appList);
+            MergeDataToSameDay(rawDataDictionary, modeList);
+            MergeDataToSameDay(rawDataDictionary, appList);
 
             if (rawDataDictionary == null || rawDataDictionary.Count <= 0)
             {
@@ -221,7 +219,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 Dictionary<string, CalculateData> dictionary = CalculateModeWithApp(list);
                 if (dictionary != null && dictionary.Count > 0)
                 {
-                    output.Add(dictValue.Key, System.Linq.Enumerable.ToList(dictionary.Values));
+                    output.Add(dictValue.Key, dictionary.Values.ToList());
                 }
 
                 pre_direction = (end != null) ? new CalculateData(end) : null;
@@ -299,8 +297,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 }
                 else
                 {
-                    DateTime d = Convert.ToDateTime(strDate);
-                    d = d.AddDays(1);
+                    DateTime d = Convert.ToDateTime(strDate).AddDays(1);
                     endTime.timeStamp = d.ToString("yyyy-MM-dd") + "T00:00:00";
                 }
 
@@ -317,7 +314,7 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
         /// Both lists feed the same map, keyed by the first ten characters of each timestamp. A
         /// timestamp shorter than that throws.
         /// </summary>
-        private void MergeDataToSameDay(ref Dictionary<string, List<CalculateData>> data, List<CalculateData> list)
+        private void MergeDataToSameDay(Dictionary<string, List<CalculateData>> data, List<CalculateData> list)
         {
             if (list != null && list.Count > 0)
             {

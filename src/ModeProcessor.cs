@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using Microsoft.Win32;
 using Evritra.Modern.Plugins.BelreNia.DMCore;
@@ -188,8 +187,8 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 {
                     if(!string.IsNullOrEmpty(record))
                     {
-                        string[] dataItems = record.Split(new char[] { ',' });
-                        if(dataItems.Count() == 3)
+                        string[] dataItems = record.Split(',');
+                        if(dataItems.Length == 3)
                         {
                             // Vendor lines are decoded with the source detected now, not the one
                             // in effect when the line was written.
@@ -227,9 +226,9 @@ namespace Evritra.Modern.Plugins.BelreNia.Modules.ModeModule
                 {
                     if(!string.IsNullOrEmpty(record))
                     {
-                        string[] dataItems = record.Split(new char[] { ',' });
+                        string[] dataItems = record.Split(',');
                         // Three or more fields are accepted; anything after the third is ignored.
-                        if(dataItems.Count() >= 3)
+                        if(dataItems.Length >= 3)
                         {
                             DateTime rcdTimeStamp = SystemUtilities.ParseDate(dataItems[0]);
                             if (rcdTimeStamp != DateTime.MinValue)
