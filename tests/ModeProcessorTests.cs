@@ -70,7 +70,7 @@ namespace ModeModule.Tests
         }
     }
 
-    public class JobTests : RegistryFixture
+    public class ModeProcessorTests : RegistryFixture
     {
         [Fact]
         public void StartWritesOpeningLineForEachSource()
@@ -78,30 +78,30 @@ namespace ModeModule.Tests
             SetTabletMode(1);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + MoccaKey, "Mode", 3);
 
-            NewModule("JobStart");
+            NewModule("ProcessorStart");
 
-            AssertNowLine(Lines("JobStart", "MSModeActivity.csv").Single(), "1,1");
-            AssertNowLine(Lines("JobStart", "EvritraModeActivity.csv").Single(), "3,1");
+            AssertNowLine(Lines("ProcessorStart", "MSModeActivity.csv").Single(), "1,1");
+            AssertNowLine(Lines("ProcessorStart", "EvritraModeActivity.csv").Single(), "3,1");
         }
 
         [Fact]
         public void ChangedValueWritesLineAndUnchangedWritesNothing()
         {
             SetTabletMode(1);
-            NewModule("JobChange");
+            NewModule("ProcessorChange");
 
             SetTabletMode(0);
-            for (int i = 0; i < 100 && Lines("JobChange", "MSModeActivity.csv").Length < 2; i++)
+            for (int i = 0; i < 100 && Lines("ProcessorChange", "MSModeActivity.csv").Length < 2; i++)
             {
                 Thread.Sleep(100);
             }
-            AssertNowLine(Lines("JobChange", "MSModeActivity.csv").Last(), "0,1");
+            AssertNowLine(Lines("ProcessorChange", "MSModeActivity.csv").Last(), "0,1");
 
             // The same value again, and a change of another value under the watched key.
             SetTabletMode(0);
             Registry.SetValue(@"HKEY_CURRENT_USER\" + MSKey, "Other", 1);
             Thread.Sleep(2000);
-            Assert.Equal(2, Lines("JobChange", "MSModeActivity.csv").Length);
+            Assert.Equal(2, Lines("ProcessorChange", "MSModeActivity.csv").Length);
         }
 
         [Fact]
@@ -110,12 +110,12 @@ namespace ModeModule.Tests
             SetTabletMode(1);
             Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + MoccaKey, "Mode", 3);
             InvisibleForm form = new InvisibleForm();
-            NewModule("JobShutdown").SetEventsCallback(form);
+            NewModule("ProcessorShutdown").SetEventsCallback(form);
 
             form.RunShutdownActions(0);
 
-            AssertNowLine(Lines("JobShutdown", "MSModeActivity.csv").Last(), "1,0");
-            AssertNowLine(Lines("JobShutdown", "EvritraModeActivity.csv").Last(), "3,0");
+            AssertNowLine(Lines("ProcessorShutdown", "MSModeActivity.csv").Last(), "1,0");
+            AssertNowLine(Lines("ProcessorShutdown", "EvritraModeActivity.csv").Last(), "3,0");
         }
 
         [Fact]
@@ -123,12 +123,12 @@ namespace ModeModule.Tests
         {
             SetTabletMode(1);
             string day = DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd");
-            Directory.CreateDirectory(Folder("JobReport"));
-            File.WriteAllLines(Path.Combine(Folder("JobReport"), "MSModeActivity.csv"), new[]
+            Directory.CreateDirectory(Folder("ProcessorReport"));
+            File.WriteAllLines(Path.Combine(Folder("ProcessorReport"), "MSModeActivity.csv"), new[]
             {
                 day + "T09:00:00,0,1", day + "T10:00:00,1,1", day + "T12:00:00,1,0"
             });
-            ModeProcessor module = new ModeProcessor("JobReport");
+            ModeProcessor module = new ModeProcessor("ProcessorReport");
             SyncLockFile appInfo = SyncLockFile.GetSharedInstance();
             File.Delete(appInfo.GetStoreFile());
             appInfo.WriteLine(day + "T09:30:00,Word,winword.exe");
@@ -149,13 +149,13 @@ namespace ModeModule.Tests
                 "{\"app_name\":\"Excel\",\"duration\":\"01:00:00\",\"process_name\":\"excel.exe\"}]," +
                 "\"duration\":\"02:00:00\",\"mode\":\"tablet\",\"type\":\"Microsoft\"}]," +
                 "\"timeStamp\":\"" + day + "\"}", metricsEvent.Properties["mode_blob"]);
-            AssertNowLine(Lines("JobReport", "MSModeActivity.csv").Single(), "1,1");
+            AssertNowLine(Lines("ProcessorReport", "MSModeActivity.csv").Single(), "1,1");
         }
 
         [Fact]
         public void ReportWithNothingRecordedAddsNoEvent()
         {
-            ModeProcessor module = NewModule("JobReportEmpty");
+            ModeProcessor module = NewModule("ProcessorReportEmpty");
 
             DeviceMetricsData data = new DeviceMetricsData();
             Assert.False(module.GetDeviceMetricsData(ref data));
